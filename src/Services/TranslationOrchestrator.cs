@@ -160,7 +160,12 @@ public sealed class TranslationOrchestrator
         // If the throttle is hit, the method returns with _lastTextSig unchanged. The next tick
         // with the same text then passes the gate and tries the backend again once the gap has
         // elapsed.
-        if (now - _lastBackendTicks < _minBackendGapMs) return;
+        if (now - _lastBackendTicks < _minBackendGapMs)
+        {
+            // Forgetting the frame lets that tick run on an unchanged screen too.
+            _lastFrameSig = 0;
+            return;
+        }
         _lastBackendTicks = now;
 
         _setBusy(true);

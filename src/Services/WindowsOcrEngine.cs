@@ -4,6 +4,7 @@ using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
+using OcrLine = JalroVex.Client.Models.OcrLine;
 
 namespace JalroVex.Client.Services;
 
