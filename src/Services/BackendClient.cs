@@ -64,9 +64,11 @@ public sealed class BackendClient : IDisposable
         var next = Normalize(backendUrl);
         // Same URL after normalisation: the current client and its headers are kept.
         if (next == BaseUrl) return;
+        // Built first, so a malformed URL throws with the current client and BaseUrl untouched.
+        var client = NewClient(next);
         _http.Dispose();
         BaseUrl = next;
-        _http = NewClient(next);
+        _http = client;
         // The new client starts with no Authorization header, so the stored token is applied
         // again.
         ApplyToken();

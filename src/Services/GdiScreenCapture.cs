@@ -30,9 +30,18 @@ public sealed class GdiScreenCapture : IScreenCapture
     {
         // The caller owns the returned bitmap and must dispose it.
         var bmp = new Bitmap(FrameSize.Width, FrameSize.Height, PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        // Copies from the top-left of the primary screen only; other monitors are not included.
-        g.CopyFromScreen(0, 0, 0, 0, FrameSize, CopyPixelOperation.SourceCopy);
-        return bmp;
+        try
+        {
+            using var g = Graphics.FromImage(bmp);
+            // Copies from the top-left of the primary screen only; other monitors are not included.
+            g.CopyFromScreen(0, 0, 0, 0, FrameSize, CopyPixelOperation.SourceCopy);
+            return bmp;
+        }
+        catch
+        {
+            // A failed copy (locked workstation, secure desktop) must not leak the bitmap.
+            bmp.Dispose();
+            throw;
+        }
     }
 }

@@ -110,9 +110,8 @@ public sealed class TranslationOrchestrator
             return; // кадр тот же, всё уже отрисовано
         }
 
-        // The frame signature is stored before OCR. If OCR or the backend throws, the next tick on
-        // an identical frame is skipped as unchanged.
-        _lastFrameSig = sig;
+        // The frame signature is stored only once this frame's text is handled. A tick that throws,
+        // is throttled or gets no translation runs again on an identical frame.
         using var frame = _capture.Capture(); // полный кадр только при изменении
 
         // Строки OCR после фильтра: слишком короткие и уже переведённые отбрасываются.
@@ -132,6 +131,7 @@ public sealed class TranslationOrchestrator
         // round succeeds, _lastTextSig is not updated, so the same text is retried on later ticks.
         if (_hasRendered && textSig == _lastTextSig)
         {
+            _lastFrameSig = sig;
             GrowInterval();
             return;
         }
@@ -152,6 +152,7 @@ public sealed class TranslationOrchestrator
             // With every block already cached there is nothing to fetch, so the text counts as
             // handled and later identical text is skipped.
             _lastTextSig = textSig;
+            _lastFrameSig = sig;
             return;
         }
 
@@ -160,18 +161,15 @@ public sealed class TranslationOrchestrator
         // If the throttle is hit, the method returns with _lastTextSig unchanged. The next tick
         // with the same text then passes the gate and tries the backend again once the gap has
         // elapsed.
-        if (now - _lastBackendTicks < _minBackendGapMs)
-        {
-            // Forgetting the frame lets that tick run on an unchanged screen too.
-            _lastFrameSig = 0;
-            return;
-        }
+        if (now - _lastBackendTicks < _minBackendGapMs) return;
         _lastBackendTicks = now;
 
         _setBusy(true);
         try
         {
             var results = await _backend.TranslateAsync(misses, ct);
+            // A failed round yields no results: the text stays unhandled and is sent again.
+            if (results.Count == 0) return;
             foreach (var r in results) _cache.Set(r.Source, r.Target);
         }
         finally
@@ -182,6 +180,7 @@ public sealed class TranslationOrchestrator
         _render(BuildItems(blocks), _capture.FrameSize, frameImage);
         _cache.Flush();
         _lastTextSig = textSig;
+        _lastFrameSig = sig;
     }
 
     /// <summary>Без изменений интервал опроса растёт до верхней границы.</summary>
@@ -263,10 +262,13 @@ public sealed class TranslationOrchestrator
                     misses.Add(new TranslationRequest(b.Source, new TranslationContext(_gameId, "subtitle", null, null, null)));
             }
 
+            bool failed = false;
             if (misses.Count > 0)
             {
                 var results = await _backend.TranslateAsync(misses, ct);
                 foreach (var r in results) _cache.Set(r.Source, r.Target);
+                // A failed round yields no results.
+                failed = results.Count == 0;
             }
 
             // Полный список обратно в рендер — оверлей чистится, а не дополняется.
@@ -275,11 +277,12 @@ public sealed class TranslationOrchestrator
             var frameImage = ToBitmapSource(frame);
             _render(items, _capture.FrameSize, frameImage);
             _cache.Flush();
+            if (failed) return;
 
             // Запомнить результат: повторный вызов на неизменённом кадре больше не уходит в бэкенд
             _lastSig = sig;
-            // The result is cached only after a successful render. If the backend throws, nothing
-            // is stored, and the next call on the same frame does the full work again.
+            // The result is cached only after a successful render and backend round. Otherwise
+            // nothing is stored, and the next call on the same frame does the full work again.
             _lastItems = items;
             _lastFrameImage = frameImage;
         }

@@ -26,7 +26,7 @@ public sealed class WindowsOcrEngine : IOcrEngine
 
     public async Task<IReadOnlyList<OcrLine>> RecognizeAsync(Bitmap frame, CancellationToken ct)
     {
-        SoftwareBitmap soft = await ToSoftwareBitmapAsync(frame);
+        using SoftwareBitmap soft = await ToSoftwareBitmapAsync(frame);
         OcrResult result = await _engine.RecognizeAsync(soft).AsTask(ct);
 
         // Lines without words are skipped. Each remaining line's bounds are the union of its word
@@ -70,7 +70,7 @@ public sealed class WindowsOcrEngine : IOcrEngine
         bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
         byte[] bytes = ms.ToArray();
 
-        var stream = new InMemoryRandomAccessStream();
+        using var stream = new InMemoryRandomAccessStream();
         using (var writer = new DataWriter(stream))
         {
             writer.WriteBytes(bytes);

@@ -69,6 +69,10 @@ public sealed class BackendClientTests : IClassFixture<BackendFixture>
         var wrong = await Assert.ThrowsAsync<BackendException>(() => client.LoginAsync(email, "nope", CancellationToken.None));
         Assert.Equal("Невірний email або пароль.", wrong.Message);
 
+        // A malformed address is refused and leaves the client on its working server.
+        Assert.Throws<UriFormatException>(() => client.SetBaseUrl("not a url"));
+        Assert.Equal(email, (await client.LoginAsync(email, "secret", CancellationToken.None))!.User.Email);
+
         // A port that was just freed refuses the connection.
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
