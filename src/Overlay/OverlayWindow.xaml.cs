@@ -91,7 +91,7 @@ public partial class OverlayWindow : Window
 
         // Items go top-to-bottom, then left-to-right, so the earlier panel keeps its place and
         // later ones are pushed down.
-        foreach (OverlayItem item in System.Linq.Enumerable.ThenBy(System.Linq.Enumerable.OrderBy(items, i => i.SourceBounds.Y), i => i.SourceBounds.X))
+        foreach (OverlayItem item in items.OrderBy(i => i.SourceBounds.Y).ThenBy(i => i.SourceBounds.X))
         {
             System.Drawing.Rectangle b = item.SourceBounds;
             double x = b.X * scaleX;

@@ -217,7 +217,7 @@ public sealed class TranslationOrchestrator
             // Identical paragraphs appear in only one request, compared by exact ordinal string.
             if (!seen.Add(b.Source)) continue;
             if (!_cache.TryGet(b.Source, out _))
-                misses.Add(new TranslationRequest(b.Source, new TranslationContext(_gameId, "subtitle", null, null, null)));
+                misses.Add(new TranslationRequest(b.Source, new TranslationContext(_gameId, "subtitle")));
         }
         return misses;
     }
@@ -259,7 +259,7 @@ public sealed class TranslationOrchestrator
             {
                 if (!seen.Add(b.Source)) continue; // тот же текст два раза — один запрос
                 if (!_cache.TryGet(b.Source, out _))
-                    misses.Add(new TranslationRequest(b.Source, new TranslationContext(_gameId, "subtitle", null, null, null)));
+                    misses.Add(new TranslationRequest(b.Source, new TranslationContext(_gameId, "subtitle")));
             }
 
             bool failed = false;
