@@ -47,7 +47,7 @@ public partial class LoginWindow : Window
     private async void Login_Click(object sender, RoutedEventArgs e)  => await SubmitAsync(isSignup: false);
     private async void Signup_Click(object sender, RoutedEventArgs e) => await SubmitAsync(isSignup: true);
 
-    private async System.Threading.Tasks.Task SubmitAsync(bool isSignup)
+    private async Task SubmitAsync(bool isSignup)
     {
         string email = EmailBox.Text.Trim();
         string pass  = PassBox.Password;
@@ -66,8 +66,8 @@ public partial class LoginWindow : Window
         try
         {
             var auth = isSignup
-                ? await _backend.SignupAsync(email, pass, TermsCheck.IsChecked == true, System.Threading.CancellationToken.None)
-                : await _backend.LoginAsync(email, pass, System.Threading.CancellationToken.None);
+                ? await _backend.SignupAsync(email, pass, TermsCheck.IsChecked == true, CancellationToken.None)
+                : await _backend.LoginAsync(email, pass, CancellationToken.None);
 
             // The token goes to the client before the session is saved, so later calls are
             // authenticated even if saving fails.

@@ -22,7 +22,7 @@ public sealed class BackendClient : IDisposable
     /// Replaced, not mutated, when the base URL changes, so callers must not hold on to this
     /// instance.
     /// </summary>
-    private System.Net.Http.HttpClient _http;
+    private HttpClient _http;
     /// <summary>
     /// Kept separately from the headers so the bearer token survives recreating the HttpClient.
     /// </summary>
@@ -53,7 +53,7 @@ public sealed class BackendClient : IDisposable
         return url.TrimEnd('/');
     }
 
-    private static System.Net.Http.HttpClient NewClient(string baseUrl) => new()
+    private static HttpClient NewClient(string baseUrl) => new()
     {
         BaseAddress = new Uri(baseUrl),
         Timeout = TimeSpan.FromSeconds(30)
