@@ -49,15 +49,15 @@ public sealed class Session
                 var stored = JsonSerializer.Deserialize<Persisted>(json);
                 if (stored is not null)
                 {
-                    if (!string.IsNullOrWhiteSpace(stored.BackendUrl)) session.BackendUrl = stored.BackendUrl!;
-                    if (!string.IsNullOrWhiteSpace(stored.Email)) session.Email = stored.Email!;
-                    if (!string.IsNullOrWhiteSpace(stored.GameId)) session.GameId = stored.GameId!;
-                    if (!string.IsNullOrWhiteSpace(stored.OcrLanguage)) session.OcrLanguage = stored.OcrLanguage!;
+                    if (!string.IsNullOrWhiteSpace(stored.BackendUrl)) session.BackendUrl = stored.BackendUrl;
+                    if (!string.IsNullOrWhiteSpace(stored.Email)) session.Email = stored.Email;
+                    if (!string.IsNullOrWhiteSpace(stored.GameId)) session.GameId = stored.GameId;
+                    if (!string.IsNullOrWhiteSpace(stored.OcrLanguage)) session.OcrLanguage = stored.OcrLanguage;
                     // A font size of zero or less is ignored. HotkeyMods accepts 0, meaning no
                     // modifier keys, but HotkeyKey must be positive.
-                    if (stored.FontSize is > 0) session.FontSize = stored.FontSize!.Value;
-                    if (stored.HotkeyMods is not null) session.HotkeyMods = stored.HotkeyMods!.Value;
-                    if (stored.HotkeyKey is > 0) session.HotkeyKey = stored.HotkeyKey!.Value;
+                    if (stored.FontSize is > 0) session.FontSize = stored.FontSize.Value;
+                    if (stored.HotkeyMods is not null) session.HotkeyMods = stored.HotkeyMods.Value;
+                    if (stored.HotkeyKey is > 0) session.HotkeyKey = stored.HotkeyKey.Value;
                     // If the token cannot be decrypted it becomes "", so the user starts signed
                     // out while the other settings are kept.
                     session.Token = Unprotect(stored.TokenProtected);

@@ -86,17 +86,17 @@ public sealed class BackendClient : IDisposable
         : new AuthenticationHeaderValue("Bearer", _token);
 
     // --------------------------------------------------------------- auth
-    public Task<AuthResponse?> LoginAsync(string email, string password, CancellationToken ct)
+    public Task<AuthResponse> LoginAsync(string email, string password, CancellationToken ct)
         => PostAuthAsync("/auth/login", new { email, password }, ct);
 
-    public Task<AuthResponse?> SignupAsync(string email, string password, bool acceptedTerms, CancellationToken ct)
+    public Task<AuthResponse> SignupAsync(string email, string password, bool acceptedTerms, CancellationToken ct)
         => PostAuthAsync("/auth/signup", new { email, password, acceptedTerms }, ct);
 
     /// <summary>
     /// POST to an auth endpoint. A failure throws BackendException carrying
     /// the server's own message, or a connection / empty-response message.
     /// </summary>
-    private async Task<AuthResponse?> PostAuthAsync(string path, object body, CancellationToken ct)
+    private async Task<AuthResponse> PostAuthAsync(string path, object body, CancellationToken ct)
     {
         HttpResponseMessage res;
         try
@@ -184,7 +184,7 @@ public sealed class BackendClient : IDisposable
             var body = await res.Content.ReadFromJsonAsync<ErrorBody>(_json, ct);
             // The server's "error" field is preferred; a blank one falls through to the
             // status-code message.
-            if (!string.IsNullOrWhiteSpace(body?.Error)) return body.Error!;
+            if (!string.IsNullOrWhiteSpace(body?.Error)) return body.Error;
         }
         catch { /* non-JSON error body */ }
         // For example, a 503 with an HTML body gives "Помилка сервера (503)."

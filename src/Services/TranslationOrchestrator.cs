@@ -202,7 +202,7 @@ public sealed class TranslationOrchestrator
         {
             // A block with no cached translation is shown in its source language rather than being
             // dropped.
-            string text = _cache.TryGet(b.Source, out var hit) ? hit! : b.Source;
+            string text = _cache.TryGet(b.Source, out var hit) ? hit : b.Source;
             items.Add(new OverlayItem(text, b.Bounds, b.LineHeightPx));
         }
         return items;

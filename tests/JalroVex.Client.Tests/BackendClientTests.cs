@@ -38,7 +38,7 @@ public sealed class BackendClientTests : IClassFixture<BackendFixture>
         var client = new BackendClient(_server.Url);
         var email = NewEmail();
         var auth = await client.SignupAsync(email, "secret", true, CancellationToken.None);
-        client.SetToken(auth!.Token);
+        client.SetToken(auth.Token);
         return (client, email);
     }
 
@@ -52,7 +52,7 @@ public sealed class BackendClientTests : IClassFixture<BackendFixture>
         Assert.Equal("Потрібно прийняти умови використання.", ex.Message);
 
         var auth = await client.SignupAsync(email, "secret", true, CancellationToken.None);
-        Assert.Equal(email, auth!.User.Email);
+        Assert.Equal(email, auth.User.Email);
         Assert.Equal("free", auth.User.Plan);
         Assert.NotEmpty(auth.Token);
     }
@@ -65,13 +65,13 @@ public sealed class BackendClientTests : IClassFixture<BackendFixture>
         using var client = new BackendClient(_server.Url);
 
         var auth = await client.LoginAsync(email, "secret", CancellationToken.None);
-        Assert.Equal(email, auth!.User.Email);
+        Assert.Equal(email, auth.User.Email);
         var wrong = await Assert.ThrowsAsync<BackendException>(() => client.LoginAsync(email, "nope", CancellationToken.None));
         Assert.Equal("Невірний email або пароль.", wrong.Message);
 
         // A malformed address is refused and leaves the client on its working server.
         Assert.Throws<UriFormatException>(() => client.SetBaseUrl("not a url"));
-        Assert.Equal(email, (await client.LoginAsync(email, "secret", CancellationToken.None))!.User.Email);
+        Assert.Equal(email, (await client.LoginAsync(email, "secret", CancellationToken.None)).User.Email);
 
         // A port that was just freed refuses the connection.
         var listener = new TcpListener(IPAddress.Loopback, 0);
